@@ -4,6 +4,8 @@ using OpenTK.Audio.OpenAL;
 
 namespace Dungeon;
 
+public enum Sound { Step, Bump, Swing, Hit, Kill, Hurt, Gold, Potion, Power, Descend, Death }
+
 // PCM buffers are generated procedurally at startup, so no asset files are needed.
 public sealed class Audio : IDisposable
 {
@@ -11,7 +13,7 @@ public sealed class Audio : IDisposable
     /// Sample rate shared by every generated buffer and by N(); changing it rescales all durations
     /// computed through N().
     /// </summary>
-    private const int SR = 44100;
+    internal const int SR = 44100;
     private bool _ok;
     private ALDevice _device;
     private ALContext _context;
@@ -153,7 +155,7 @@ public sealed class Audio : IDisposable
 
     // ---- synthesis helpers ----
 
-    private static short[] Finish(float[] f, float gain = 0.9f)
+    internal static short[] Finish(float[] f, float gain = 0.9f)
     {
         short[] o = new short[f.Length];
         for (int i = 0; i < f.Length; i++)
@@ -170,7 +172,7 @@ public sealed class Audio : IDisposable
     /// <summary>
     /// 0.1 s becomes 4410 samples; fractions are truncated.
     /// </summary>
-    private static int N(double seconds) => (int)(seconds * SR);
+    internal static int N(double seconds) => (int)(seconds * SR);
 
     // attack/decay envelope
     private static float Env(int i, int len, double attack, double decayPow)
@@ -368,7 +370,7 @@ public sealed class Audio : IDisposable
         return Finish(f, 0.6f);
     }
 
-    private float[] Tone(double freq, double dur, string wave, double attack, double decayPow)
+    internal static float[] Tone(double freq, double dur, string wave, double attack, double decayPow)
     {
         int len = N(dur);
         float[] f = new float[len];

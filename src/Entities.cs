@@ -1,5 +1,10 @@
 namespace Dungeon;
 
+public enum EnemyKind { Rat, Bat, Slime, Skeleton }
+
+// Bomb is the fire scroll.
+public enum ItemKind { Potion, Gold, Sword, Heart, Shield, Oil, Ring, Gem, Whetstone, Bread, Regen, Hourglass, Boots, Map, Bomb }
+
 public sealed class Enemy
 {
     public int X, Y;

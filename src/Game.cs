@@ -224,6 +224,7 @@ void main(){
             // depth label reflect the run the player just left. SaveGame itself does nothing when
             // no run is active.
             SaveGame();                        // bank the hero before going back to the title
+            _inCreate = false;
             _menuSave = SaveSystem.Load();
             _menuItems.Clear();
             if (_menuSave != null) _menuItems.Add(MenuAction.Continue);
@@ -433,7 +434,7 @@ void main(){
             // A save is written only for a live run with a built level. The menu, the create
             // screen and a fallen hero are never written, so the file that PlayerTakeDamage
             // deleted on death stays deleted.
-            if (_inMenu || _dead || _level == null) return;
+            if (_inMenu || _inCreate || _dead || _level == null) return;
 
             var s = new SaveData
             {

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 
 namespace Dungeon;
 
+// Stored as a byte per cell in saves (Level.FlatTiles).
+public enum Tile : byte { Wall, Floor, Exit }
+
 public sealed class Level
 {
     public readonly int W, H;
