@@ -38,7 +38,8 @@ public static class SaveSystem
     private static readonly JsonSerializerOptions Options = new() { IncludeFields = true };
 
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorchlightDepths", "save.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "TorchlightDepths", "save.json");
 
     public static void Save(SaveData data)
     {
