@@ -106,7 +106,6 @@ namespace OpenTK.Windowing.Desktop
 {
     public sealed class GameWindowSettings
     {
-        public static GameWindowSettings Default => new();
         public double UpdateFrequency { get; set; }     // frames a second; 0 runs unpaced
     }
 

@@ -121,10 +121,12 @@ public class JobTests
         {
             Get<List<Enemy>>(g, "_enemies").Clear();
             var (x, y) = FaceOpen(g);
+            float fx = Get<float>(g, "_rcx"), fz = Get<float>(g, "_rcz");
             Key(g, Keys.W);
             Assert.Equal((x, y), (Px(g), Py(g)));
             Call(g, "OnUpdateFrame", new FrameEventArgs(0.05));
-            Assert.InRange(Get<float>(g, "_rcx") + Get<float>(g, "_rcz"), Math.Min(x, x - Harness.DX[Get<int>(g, "_dir")]) + 1.01f, 1000f);
+            float moved = Math.Abs(Get<float>(g, "_rcx") - fx) + Math.Abs(Get<float>(g, "_rcz") - fz);
+            Assert.InRange(moved, 0.05f, 0.95f);               // part of the way: a glide, not a jump
             Frames(g);
             Assert.Equal(x + 0.5f, Get<float>(g, "_rcx"));
             Assert.Equal(y + 0.5f, Get<float>(g, "_rcz"));
