@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using OpenTK.Graphics.OpenGL4;
 using OpenTK.Mathematics;
 
@@ -7,6 +8,7 @@ namespace Dungeon;
 public sealed class Shader
 {
     private readonly int _program;
+    private readonly Dictionary<string, int> _locations = new();   // Set runs per tile each frame
 
     public Shader(string vertexSource, string fragmentSource)
     {
@@ -34,11 +36,17 @@ public sealed class Shader
 
     public void Use() => GL.UseProgram(_program);
 
+    private int Loc(string name)
+    {
+        if (!_locations.TryGetValue(name, out int loc)) _locations[name] = loc = GL.GetUniformLocation(_program, name);
+        return loc;
+    }
+
     // The shaders multiply row vectors, so the matrix goes up as laid out (transposed for GL).
-    public void Set(string name, Matrix4 m) => GL.UniformMatrix4(GL.GetUniformLocation(_program, name), true, ref m);
-    public void Set(string name, Vector3 v) => GL.Uniform3(GL.GetUniformLocation(_program, name), v);
-    public void Set(string name, float v) => GL.Uniform1(GL.GetUniformLocation(_program, name), v);
-    public void Set(string name, int v) => GL.Uniform1(GL.GetUniformLocation(_program, name), v);
+    public void Set(string name, Matrix4 m) => GL.UniformMatrix4(Loc(name), true, ref m);
+    public void Set(string name, Vector3 v) => GL.Uniform3(Loc(name), v);
+    public void Set(string name, float v) => GL.Uniform1(Loc(name), v);
+    public void Set(string name, int v) => GL.Uniform1(Loc(name), v);
 
     public void Dispose() => GL.DeleteProgram(_program);
 }
