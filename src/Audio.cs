@@ -13,7 +13,7 @@ public sealed class Audio : IDisposable
     /// Sample rate shared by every generated buffer and by N(); changing it rescales all durations
     /// computed through N().
     /// </summary>
-    internal const int SR = 44100;
+    private const int SR = 44100;
     private bool _ok;
     private ALDevice _device;
     private ALContext _context;

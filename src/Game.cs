@@ -1846,8 +1846,8 @@ void main(){
 
         protected override void OnUnload()
         {
-            // SaveGame runs before any resource is disposed. It guards against the menu and death
-            // screen on its own.
+            // SaveGame runs before any resource is disposed. It guards against the menu, the create
+            // screen and the death screen on its own.
             SaveGame();   // final autosave before shutting down
             _world?.Dispose(); _sprite?.Dispose();
             _cube?.Dispose(); _floor?.Dispose(); _ceil?.Dispose(); _bill?.Dispose();

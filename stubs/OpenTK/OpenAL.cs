@@ -5,25 +5,23 @@ using System.Runtime.InteropServices;
 
 namespace OpenTK.Audio.OpenAL
 {
-    public readonly struct ALDevice : IEquatable<ALDevice>
+    public readonly struct ALDevice
     {
         public static readonly ALDevice Null = new(IntPtr.Zero);
         public readonly IntPtr Handle;
         public ALDevice(IntPtr handle) { Handle = handle; }
-        public bool Equals(ALDevice other) => Handle == other.Handle;
-        public override bool Equals(object? obj) => obj is ALDevice d && Equals(d);
+        public override bool Equals(object? obj) => obj is ALDevice d && Handle == d.Handle;
         public override int GetHashCode() => Handle.GetHashCode();
         public static bool operator ==(ALDevice a, ALDevice b) => a.Handle == b.Handle;
         public static bool operator !=(ALDevice a, ALDevice b) => a.Handle != b.Handle;
     }
 
-    public readonly struct ALContext : IEquatable<ALContext>
+    public readonly struct ALContext
     {
         public static readonly ALContext Null = new(IntPtr.Zero);
         public readonly IntPtr Handle;
         public ALContext(IntPtr handle) { Handle = handle; }
-        public bool Equals(ALContext other) => Handle == other.Handle;
-        public override bool Equals(object? obj) => obj is ALContext c && Equals(c);
+        public override bool Equals(object? obj) => obj is ALContext c && Handle == c.Handle;
         public override int GetHashCode() => Handle.GetHashCode();
         public static bool operator ==(ALContext a, ALContext b) => a.Handle == b.Handle;
         public static bool operator !=(ALContext a, ALContext b) => a.Handle != b.Handle;
@@ -34,7 +32,7 @@ namespace OpenTK.Audio.OpenAL
     public enum ALSourcef { Pitch = 0x1003, Gain = 0x100A }
     public enum ALSourceb { Looping = 0x1007 }
     public enum ALGetSourcei { SourceState = 0x1010 }
-    public enum ALSourceState { Initial = 0x1011, Playing = 0x1012, Paused = 0x1013, Stopped = 0x1014 }
+    public enum ALSourceState { Playing = 0x1012 }
 
     public static class ALC
     {

@@ -18,7 +18,7 @@ namespace OpenTK.Graphics.OpenGL4
     public enum GenerateMipmapTarget { Texture2D = 0x0DE1 }
     public enum TextureParameterName { TextureMagFilter = 0x2800, TextureMinFilter = 0x2801, TextureWrapS = 0x2802, TextureWrapT = 0x2803 }
     public enum TextureMagFilter { Nearest = 0x2600, Linear = 0x2601 }
-    public enum TextureMinFilter { Nearest = 0x2600, Linear = 0x2601, LinearMipmapLinear = 0x2703 }
+    public enum TextureMinFilter { LinearMipmapLinear = 0x2703 }
     public enum TextureWrapMode { Repeat = 0x2901 }
     public enum ShaderType { FragmentShader = 0x8B30, VertexShader = 0x8B31 }
     public enum ShaderParameter { CompileStatus = 0x8B81 }

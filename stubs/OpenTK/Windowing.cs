@@ -11,8 +11,7 @@ using OpenTK.Windowing.GraphicsLibraryFramework;
 namespace OpenTK.Windowing.Common
 {
     public enum WindowState { Normal, Fullscreen }
-    public enum InputAction { Release, Press, Repeat }
-    [Flags] public enum KeyModifiers { Shift = 1, Control = 2, Alt = 4, Super = 8 }
+    public enum InputAction { Release, Press }
 
     public readonly struct FrameEventArgs
     {
@@ -20,20 +19,12 @@ namespace OpenTK.Windowing.Common
         public double Time { get; }
     }
 
-    public readonly struct ResizeEventArgs
-    {
-        public ResizeEventArgs(Vector2i size) { Size = size; }
-        public Vector2i Size { get; }
-    }
+    public readonly struct ResizeEventArgs { }
 
     public readonly struct KeyboardKeyEventArgs
     {
-        public KeyboardKeyEventArgs(Keys key, int scanCode, KeyModifiers modifiers, bool isRepeat)
-        { Key = key; ScanCode = scanCode; Modifiers = modifiers; IsRepeat = isRepeat; }
+        public KeyboardKeyEventArgs(Keys key) { Key = key; }
         public Keys Key { get; }
-        public int ScanCode { get; }
-        public KeyModifiers Modifiers { get; }
-        public bool IsRepeat { get; }
     }
 
     public readonly struct TextInputEventArgs
@@ -45,11 +36,8 @@ namespace OpenTK.Windowing.Common
 
     public readonly struct MouseButtonEventArgs
     {
-        public MouseButtonEventArgs(MouseButton button, InputAction action, KeyModifiers modifiers)
-        { Button = button; Action = action; Modifiers = modifiers; }
+        public MouseButtonEventArgs(MouseButton button) { Button = button; }
         public MouseButton Button { get; }
-        public InputAction Action { get; }
-        public KeyModifiers Modifiers { get; }
     }
 }
 
@@ -63,7 +51,7 @@ namespace OpenTK.Windowing.GraphicsLibraryFramework
         Right = 262, Left = 263, Down = 264, Up = 265, F11 = 300,
     }
 
-    public enum MouseButton { Left = 0, Right = 1, Middle = 2 }
+    public enum MouseButton { Left = 0 }
 
     internal static unsafe class Glfw
     {
@@ -143,15 +131,15 @@ namespace OpenTK.Windowing.Desktop
             _onKey = (w, key, scancode, action, mods) =>
             {
                 if (action != (int)InputAction.Release)
-                    OnKeyDown(new KeyboardKeyEventArgs((Keys)key, scancode, (KeyModifiers)mods, action == (int)InputAction.Repeat));
+                    OnKeyDown(new KeyboardKeyEventArgs((Keys)key));
             };
             _onChar = (w, cp) => OnTextInput(new TextInputEventArgs((int)cp));
             _onMouse = (w, button, action, mods) =>
             {
                 if (action == (int)InputAction.Press)
-                    OnMouseDown(new MouseButtonEventArgs((MouseButton)button, InputAction.Press, (KeyModifiers)mods));
+                    OnMouseDown(new MouseButtonEventArgs((MouseButton)button));
             };
-            _onSize = (w, width, height) => OnResize(new ResizeEventArgs(new Vector2i(width, height)));
+            _onSize = (w, width, height) => OnResize(new ResizeEventArgs());
             Glfw.glfwSetKeyCallback(_window, _onKey);
             Glfw.glfwSetCharCallback(_window, _onChar);
             Glfw.glfwSetMouseButtonCallback(_window, _onMouse);

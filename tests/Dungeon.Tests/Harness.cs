@@ -46,7 +46,7 @@ internal static class Harness
     public static T Get<T>(object g, string field) => (T)g.GetType().GetField(field, All)!.GetValue(g)!;
     public static void Set(object g, string field, object value) => g.GetType().GetField(field, All)!.SetValue(g, value);
 
-    public static void Key(Game g, Keys k) => Call(g, "OnKeyDown", new KeyboardKeyEventArgs(k, 0, 0, false));
+    public static void Key(Game g, Keys k) => Call(g, "OnKeyDown", new KeyboardKeyEventArgs(k));
     public static void Type(Game g, string s) { foreach (char c in s) Call(g, "OnTextInput", new TextInputEventArgs(c)); }
 
     // A few frames, long enough for any glide to finish.
