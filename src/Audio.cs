@@ -356,18 +356,19 @@ public sealed class Audio : IDisposable
             lp += (n - lp) * 0.004f;                            // low-pass noise
             float hum = (float)Math.Sin(2 * Math.PI * 48 * t) * 0.25f;
             // A slow 0.13 Hz swell, with a period of about 7.7 s, so it does not repeat within the
-            // 3 s loop.
+            // 2.7 s loop.
             float mod = (float)(0.6 + 0.4 * Math.Sin(2 * Math.PI * 0.13 * t));
             f[i] = (lp * 3.5f + hum) * mod;
         }
-        // seamless loop via cross-fade
+        // seamless loop via cross-fade; the blended-in tail is cut off, so the loop wraps from
+        // the sample just before it to the head that now starts with it
         int x = N(0.3);
         for (int i = 0; i < x; i++)
         {
             float k = i / (float)x;
             f[i] = f[i] * k + f[len - x + i] * (1 - k);
         }
-        return Finish(f, 0.6f);
+        return Finish(f[..(len - x)], 0.6f);
     }
 
     internal static float[] Tone(double freq, double dur, string wave, double attack, double decayPow)

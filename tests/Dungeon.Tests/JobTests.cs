@@ -348,6 +348,8 @@ public class JobTests
         try
         {
             var audio = Get<Audio>(g, "_audio");
+            short[] amb = (short[])Call(audio, "Ambient")!;
+            Assert.InRange(amb[0] - amb[^1], -300, 300);       // so does the ambient drone
             Key(g, Keys.M);
             Assert.False(audio.MusicOn);
             Assert.Equal("MUSIC OFF", LastLog(g));
