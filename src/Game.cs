@@ -1378,7 +1378,7 @@ void main(){
             {
                 // full-HP fight shot: a skeleton and a slime ahead, every buff active
                 Foe(4, 0, EnemyKind.Skeleton, "SKELETON", 22, 6);
-                Foe(3, 0, EnemyKind.Slime, "SLIME", PbMax, 5);
+                Foe(3, 0, EnemyKind.Slime, "SLIME", 18, 5);
                 Loot(2, 0, ItemKind.Shield, 5);
                 Loot(1, 0, ItemKind.Gem, 90);
                 _shield = 3; _torchTurns = 50; _regenTurns = 15; _atkBonus = 3; _atkTurns = 30;
