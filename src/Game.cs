@@ -576,11 +576,11 @@ void main(){
             }
             // Enemy HP grows by 2 per depth and damage by 1 every 3 depths. For example, a
             // skeleton at depth 6 has 26 HP and deals 6 damage.
-            int scale = hp + _depth * 2;
+            int maxHp = hp + _depth * 2;
             return new Enemy
             {
                 X = x, Y = y, Rx = x, Ry = y,
-                Kind = kind, Name = name, Hp = scale, MaxHp = scale,
+                Kind = kind, Name = name, Hp = maxHp, MaxHp = maxHp,
                 Dmg = dmg + _depth / 3, MoveEvery = every,
             };
         }
@@ -1418,7 +1418,7 @@ void main(){
             bw.Write(imgSize);
             bw.Write(2835); bw.Write(2835);   // ~72 dpi
             bw.Write(0); bw.Write(0);         // palette colours
-            var row = new byte[pad];
+            var padding = new byte[pad];
             for (int y = 0; y < h; y++)
             {
                 int s = y * w * 4;
@@ -1429,7 +1429,7 @@ void main(){
                     // order. Alpha is dropped.
                     bw.Write(px[p + 2]); bw.Write(px[p + 1]); bw.Write(px[p]);  // BGR
                 }
-                if (pad > 0) bw.Write(row);
+                if (pad > 0) bw.Write(padding);
             }
         }
 
@@ -1599,8 +1599,7 @@ void main(){
             // derived stats preview from the current builds + points left
             var d = Derive(_str, _dex, _vit, _luk);
             int left = PointsLeft();
-            var mouse = MouseFb();
-            float mx = mouse.x, my = mouse.y;
+            var (mx, my) = MouseFb();
 
             float headY = H * 0.30f;
             _hud.TextCentered($"POINTS LEFT  {left}", W / 2f, headY, 1.7f * ui, left > 0 ? new Vector4(0.5f, 1f, 0.6f, 1f) : mute);
@@ -1689,9 +1688,8 @@ void main(){
 
             _hud.Text($"DEPTH {_depth}", barX, barY - 30 * ui, 2f * ui, new Vector4(0.8f, 0.85f, 1f, 1f));
             _hud.Text($"GOLD {_gold}", barX + 200 * ui, barY - 30 * ui, 2f * ui, new Vector4(1f, 0.9f, 0.4f, 1f));
-            int disMin = _atkMin + _atkBonus, disMax = _atkMax + _atkBonus;
             var atkCol = _atkBonus > 0 ? new Vector4(0.7f, 1f, 0.8f, 1f) : new Vector4(0.9f, 0.9f, 0.9f, 1f);
-            _hud.Text($"ATK {disMin}-{disMax}", barX + 400 * ui, barY - 30 * ui, 2f * ui, atkCol);
+            _hud.Text($"ATK {_atkMin + _atkBonus}-{_atkMax + _atkBonus}", barX + 400 * ui, barY - 30 * ui, 2f * ui, atkCol);
             string buffs = "";
             if (_shield > 0) buffs += $"SHIELD {_shield}   ";
             if (_torchTurns > 0) buffs += $"LIGHT {_torchTurns}   ";
@@ -1701,7 +1699,7 @@ void main(){
             if (buffs.Length > 0) _hud.Text(buffs, 24 * ui, 72 * ui, 1.4f * ui, new Vector4(0.7f, 0.85f, 1f, 1f));
 
             // message log (bottom, above HP)
-            float my2 = barY - 70 * ui;
+            float logY = barY - 70 * ui;
             // The newest five messages are drawn from the bottom up. Each fades from full alpha at
             // age 1.67 s to zero at 5 s, when OnUpdateFrame removes it.
             for (int i = _log.Count - 1; i >= 0 && i >= _log.Count - 5; i--)
@@ -1709,8 +1707,8 @@ void main(){
                 var m = _log[i];
                 float a = Math.Clamp(1.5f - m.Age * 0.3f, 0f, 1f);
                 var c = m.Color; c.W = a;
-                _hud.Text(m.Text, barX, my2, 1.6f * ui, c);
-                my2 -= 24 * ui;
+                _hud.Text(m.Text, barX, logY, 1.6f * ui, c);
+                logY -= 24 * ui;
             }
 
             DrawMinimap(W, H, ui);
