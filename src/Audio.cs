@@ -231,12 +231,12 @@ public sealed class Audio : IDisposable
         for (int i = 0; i < len; i++)
         {
             float n = Rand();
-            // hp tracks the noise slowly, so n - hp leaves mainly the fast-changing part.
-            hp += (n - hp) * 0.5f;          // crude high-pass via difference
-            lp = n - hp;
+            // lp tracks the noise slowly, so n - lp leaves mainly the fast-changing part.
+            lp += (n - lp) * 0.5f;
+            hp = n - lp;                    // crude high-pass via difference
             double t = (double)i / len;
             float arc = (float)Math.Sin(Math.PI * t);
-            f[i] = lp * arc * 0.9f;
+            f[i] = hp * arc * 0.9f;
         }
         return Finish(f, 0.7f);
     }
@@ -249,11 +249,11 @@ public sealed class Audio : IDisposable
         {
             double t = i / (double)SR;
             double freq = 200 - 120 * ((double)i / len);
-            float tri = (Math.Sin(2 * Math.PI * freq * t) > 0 ? 1f : -1f);
+            float sq = Math.Sin(2 * Math.PI * freq * t) > 0 ? 1f : -1f;
             // Noise is added only in the first 0.006 s (264 samples), giving a click on the
             // attack.
             float crunch = i < N(0.006) ? Rand() : 0f;
-            f[i] = (tri * 0.6f + crunch * 0.8f) * Env(i, len, 0.001, 2.0);
+            f[i] = (sq * 0.6f + crunch * 0.8f) * Env(i, len, 0.001, 2.0);
         }
         return Finish(f, 1.1f);
     }
