@@ -1282,7 +1282,7 @@ void main(){
         }
 
         // After a few settle frames (so the screen is fully drawn), dump the current backbuffer and
-        // move on to the next scripted screen. Real save/audio/input are already gated off for this run.
+        // move on to the next scripted screen. The real save is already gated off for this run.
         private void CaptureTick()
         {
             // Six frames are drawn after SetupShot before anything is read back. This lets the
