@@ -42,7 +42,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job1_title_menu_moves_wraps_and_clicks()
+    public void Title_menu_moves_wraps_and_clicks()
     {
         SaveSystem.Delete();
         var g = Start();
@@ -62,7 +62,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job2_hero_creation_names_spends_points_and_begins()
+    public void Hero_creation_names_spends_points_and_begins()
     {
         SaveSystem.Delete();
         var g = Start();
@@ -110,7 +110,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job3_walking_glides_turns_and_bumps_into_walls()
+    public void Walking_glides_turns_and_bumps_into_walls()
     {
         var g = NewRun();
         try
@@ -144,7 +144,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job4_fight_swings_hurts_and_the_shield_halves_the_blow()
+    public void Fight_swings_hurts_and_the_shield_halves_the_blow()
     {
         var g = NewRun();
         try
@@ -178,7 +178,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job5_stepping_on_items_uses_them()
+    public void Stepping_on_items_uses_them()
     {
         var g = NewRun();
         try
@@ -227,7 +227,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job6_the_exit_leads_to_a_new_deeper_level()
+    public void The_exit_leads_to_a_new_deeper_level()
     {
         var g = NewRun();
         try
@@ -257,7 +257,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job7_save_then_continue_restores_the_run()
+    public void Save_then_continue_restores_the_run()
     {
         var g = NewRun();
         SaveData s1;
@@ -297,7 +297,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job8_death_removes_the_save_and_revive_costs_gold()
+    public void Death_removes_the_save_and_revive_costs_gold()
     {
         var g = NewRun();
         try
@@ -335,7 +335,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job9_each_floor_has_its_own_looping_music_and_M_toggles_it()
+    public void Each_floor_has_its_own_looping_music_and_M_toggles_it()
     {
         short[] a = MusicGen.Generate(1), b = MusicGen.Generate(1), c = MusicGen.Generate(2);
         Assert.Equal(a, b);
@@ -361,7 +361,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_F11_toggles_full_screen()
+    public void F11_toggles_full_screen()
     {
         var g = Start();
         try
@@ -376,7 +376,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job11_screenshot_run_writes_four_screens_and_leaves_the_save()
+    public void Screenshot_run_writes_four_screens_and_leaves_the_save()
     {
         var g = NewRun();
         Stop(g);
